@@ -227,7 +227,7 @@ namespace FloorsLaddersStairsAreRoofs
                     bool isStairLadder = (piece.m_usage & Piece.PieceUsage.StairLadder) > 0;
                     if (stairsLaddersAreRoofs && isStairLadder && ClearLeakyTags(prefab))
                     {
-                        stillLeakyStair.Add(prefab.name);
+                        floorsPatched.Add(prefab.name);
                     }
 
                     // This branch only records names for the log. The rain behaviour itself is
