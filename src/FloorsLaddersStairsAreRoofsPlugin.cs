@@ -289,8 +289,9 @@ namespace FloorsLaddersStairsAreRoofs
                         stillLeaky.Add(prefab.name);
                     }
 
-                    if (stairsLaddersAreRoofs && !isRoof
-                        && prefab.name.IndexOf("floor", StringComparison.OrdinalIgnoreCase) >= 0
+                    if (stairsLaddersAreRoofs && !isStairLadder
+                        && (prefab.name.IndexOf("stair", StringComparison.OrdinalIgnoreCase) >= 0
+                            || prefab.name.IndexOf("ladder", StringComparison.OrdinalIgnoreCase) >= 0)
                         && HasLeakyTag(prefab))
                     {
                         stillLeakyStair.Add(prefab.name);

@@ -223,8 +223,9 @@ public sealed class PluginTests : IDisposable
     public void LeakyNonRoofFloorIsWarnedAbout()
     {
         Load();
-        StartScene(Prefab("stone_floor", leaky: true), Prefab("wood_floor", Piece.PieceUsage.Roof, leaky: true));
+        StartScene(Prefab("stone_floor", leaky: true), Prefab("wood_floor", Piece.PieceUsage.Roof, leaky: true), Prefab("rope_ladder", leaky: true));
         Assert.Contains("still leaky, no Floor usage flag: stone_floor", log.ToString());
         Assert.DoesNotContain("wood_floor", log.ToString().Split("still leaky")[1]);
+        Assert.EndsWith("still leaky, no usage flag: rope_ladder", log.ToString().TrimEnd());
     }
 }
