@@ -197,10 +197,10 @@ namespace FloorsLaddersStairsAreRoofs
 
                 var floorsPatched = new List<string>();
                 var rainPatched = new List<string>();
-                var firesPlaceable = new List<string>();
                 var firesFreed = new List<string>();
-                var smeltersFreed = new List<string>();
+                var firesPlaceable = new List<string>();
                 var smeltersPlaceable = new List<string>();
+                var smeltersFreed = new List<string>();
                 var stillLeaky = new List<string>();
                 var stillLeakyStair = new List<string>();
 
@@ -248,11 +248,11 @@ namespace FloorsLaddersStairsAreRoofs
                         string freed = FreeForFloors(piece);
                         if (freed.Length > 0)
                         {
-                            firesPlaceable.Add(prefab.name + " [" + freed + "]");
+                            firesFreed.Add(prefab.name + " [" + freed + "]");
                         }
                         else
                         {
-                            firesFreed.Add(prefab.name);
+                            firesPlaceable.Add(prefab.name);
                         }
                     }
 
@@ -273,11 +273,11 @@ namespace FloorsLaddersStairsAreRoofs
                         }
                         if (freed.Length > 0)
                         {
-                            smeltersPlaceable.Add(prefab.name + " [" + freed + "]");
+                            smeltersFreed.Add(prefab.name + " [" + freed + "]");
                         }
                         else
                         {
-                            smeltersFreed.Add(prefab.name);
+                            smeltersPlaceable.Add(prefab.name);
                         }
                     }
 
@@ -301,18 +301,18 @@ namespace FloorsLaddersStairsAreRoofs
                 FloorsLaddersStairsAreRoofsPlugin.Log.LogInfo("loaded. Floors now count as roof: " +
                       (floorsAreRoofs ? floorsPatched.Count + " (" + string.Join(", ", floorsPatched.ToArray()) + ")" : "off") +
                       ". Fires freed for floor placement: " +
-                      (firesOnFloors ? firesPlaceable.Count + " (" + string.Join(", ", firesPlaceable.ToArray()) + ")" : "off") + ".");
+                      (firesOnFloors ? firesFreed.Count + " (" + string.Join(", ", firesFreed.ToArray()) + ")" : "off") + ".");
                 if (removeRainDamage)
                     FloorsLaddersStairsAreRoofsPlugin.Log.LogInfo(string.Format("{0}: floors no longer take rain damage: {1} ({2})",
                         "FloorsStairsLaddersAreRoofs", rainPatched.Count, string.Join(", ", rainPatched.ToArray())));
                 if (smeltersOnFloors)
                     FloorsLaddersStairsAreRoofsPlugin.Log.LogInfo(string.Format("{0}: smelters and kilns can be placed on wood floors: {1} ({2})",
-                        "FloorsStairsLaddersAreRoofs", smeltersPlaceable.Count, string.Join(", ", smeltersPlaceable.ToArray())));
-                if (smeltersOnFloors && smeltersFreed.Count > 0)
+                        "FloorsStairsLaddersAreRoofs", smeltersFreed.Count, string.Join(", ", smeltersFreed.ToArray())));
+                if (smeltersOnFloors && smeltersPlaceable.Count > 0)
                     FloorsLaddersStairsAreRoofsPlugin.Log.LogInfo("FloorsStairsLaddersAreRoofs: Smelters and Variants can be placed on floors: " +
-                          string.Join(", ", smeltersFreed.ToArray()));
-                if (firesOnFloors && firesFreed.Count > 0)
-                    FloorsLaddersStairsAreRoofsPlugin.Log.LogInfo("FloorsStairsLaddersAreRoofs: Fires can be placed on floors: " + string.Join(", ", firesFreed.ToArray()));
+                          string.Join(", ", smeltersPlaceable.ToArray()));
+                if (firesOnFloors && firesPlaceable.Count > 0)
+                    FloorsLaddersStairsAreRoofsPlugin.Log.LogInfo("FloorsStairsLaddersAreRoofs: Fires can be placed on floors: " + string.Join(", ", firesPlaceable.ToArray()));
                 if (floorsAreRoofs && stillLeaky.Count > 0)
                     FloorsLaddersStairsAreRoofsPlugin.Log.LogWarning("FloorsStairsLaddersAreRoofs: still leaky, no Floor usage flag: " + string.Join(", ", stillLeaky.ToArray()));
                 if (stairsLaddersAreRoofs && stillLeakyStair.Count > 0)
